@@ -139,7 +139,7 @@ public sealed class LauncherTests : IDisposable {
         Publish(Feed, 7, $"http://127.0.0.1:{port}/ticket");
         string other = Path.Combine(dir, "OtherFeed");
         Publish(other, 8, $"http://127.0.0.1:{port}/ticket");
-        Start("python3", $"\"{Stubs()}/admission.py\" \"{other}\" {port}", dir, true);
+        Start("python3", $"\"{Stubs()}/admission.py\" \"{other}\" {port}", dir);
         Assert.False(OpenAndPlay().WaitForExit(5000));
         Assert.False(File.Exists(Path.Combine(Game, "log.txt")));
     }
