@@ -148,11 +148,11 @@ internal static class Patch {
                     throw new InvalidDataException("Invalid file entry.");
                 CheckPath(item[2]);
                 if (!names.Add(item[2])) throw new InvalidDataException("Duplicate file entry.");
-                string current1 = Path.Combine(Root, item[2].Replace('/', '\\'));
+                string target = Path.Combine(Root, item[2].Replace('/', '\\'));
                 if (fileProgress != null) fileProgress(0);
                 progress(90 * index / lines.Length, "Checking " + item[2]);
-                if (File.Exists(current1) && new FileInfo(current1).Length == length) {
-                    var locked = File.OpenRead(current1);
+                if (File.Exists(target) && new FileInfo(target).Length == length) {
+                    var locked = File.OpenRead(target);
                     try {
                         if (Hash(locked, fileProgress) == item[0]) {
                             // Ownership moves to the caller's list, and clearing the local stops
@@ -165,7 +165,7 @@ internal static class Patch {
                         if (locked != null) locked.Dispose();
                     }
                 }
-                protectedConnections.Add(current1, item[0]);
+                protectedConnections.Add(target, item[0]);
                 string held = Path.Combine(downloads, item[0]);
                 // Cached objects are named by their hash, so a copy left by an interrupted run is
                 // reused only if both its length and hash still match.
@@ -179,7 +179,7 @@ internal static class Patch {
                     if (File.Exists(held)) File.Delete(held);
                     File.Move(held + ".part", held);
                 }
-                updates.Add(new KeyValuePair<string, string>(held, current1));
+                updates.Add(new KeyValuePair<string, string>(held, target));
             }
             // Checked before any game file is replaced.
             if (!names.Contains("DalriVia.exe")) throw new InvalidDataException("Release has no game executable.");
