@@ -135,7 +135,7 @@ internal static class Patch {
             var updates = new List<KeyValuePair<string, string>>();
             // Done before any download or install so no write goes through a linked path.
             RejectLinks(Root);
-            var protectedConnections = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var installedHashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string downloads = Path.Combine(Root, ".patch-downloads");
             Directory.CreateDirectory(downloads);
             // Case-insensitive, matching Windows file names, so two entries differing only in case
@@ -165,7 +165,7 @@ internal static class Patch {
                         if (locked != null) locked.Dispose();
                     }
                 }
-                protectedConnections.Add(target, item[0]);
+                installedHashes.Add(target, item[0]);
                 string held = Path.Combine(downloads, item[0]);
                 // Cached objects are named by their hash, so a copy left by an interrupted run is
                 // reused only if both its length and hash still match.
@@ -202,10 +202,10 @@ internal static class Patch {
             CheckExtras();
             // Files just installed are reopened and rehashed; the stream joins the list before the
             // check, so a mismatch still gets released by the caller.
-            if (locks != null) foreach (var protectedItem in protectedConnections) {
-                var locked = new FileStream(protectedItem.Key, FileMode.Open, FileAccess.Read, FileShare.Read);
+            if (locks != null) foreach (var installed in installedHashes) {
+                var locked = new FileStream(installed.Key, FileMode.Open, FileAccess.Read, FileShare.Read);
                 locks.Add(locked);
-                if (Hash(locked, fileProgress) != protectedItem.Value) throw new IOException("File changed during verification: " + protectedItem.Key);
+                if (Hash(locked, fileProgress) != installed.Value) throw new IOException("File changed during verification: " + installed.Key);
             }
             // Written last, so a failed run never records the new version.
             File.WriteAllText(versionPath, parsedVersion.ToString());
