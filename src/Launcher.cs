@@ -86,7 +86,7 @@ internal static class Patch {
         CheckTree(Root, Managed);
     }
     internal static void Apply(Action<int, string> progress, List<FileStream> locks = null, Action<int> fileProgress = null) {
-        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         var source = Source();
         // Held with FileShare.None for the whole run, so a second concurrent Apply fails to open
         // it.
@@ -111,8 +111,7 @@ internal static class Patch {
                 if (!rsa.VerifyData(body, CryptoConfig.MapNameToOID("SHA256"), signature))
                     throw new InvalidDataException("Release signature verification failed.");
             }
-            var metadata = Encoding.UTF8.GetString(body).TrimEnd('\n');
-            string[] lines = metadata.Split('\n');
+            string[] lines = Encoding.UTF8.GetString(body).TrimEnd('\n').Split('\n');
             string[] header = lines[0].Split('\t');
             long parsedVersion;
             if ((header.Length != 2 && header.Length != 3) || header[0] != "DalriVia" || !long.TryParse(header[1], out parsedVersion))
@@ -251,7 +250,7 @@ internal sealed class Launcher : Form {
         Text = "DalriVia Launcher"; AutoScaleMode = AutoScaleMode.None; ClientSize = new Size(960, 640);
         FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen; DoubleBuffered = true;
         using (var stream = GetType().Assembly.GetManifestResourceStream("warrior"))
-        using (var picture = System.Drawing.Image.FromStream(stream)) BackgroundImage = new Bitmap(picture);
+        using (var picture = Image.FromStream(stream)) BackgroundImage = new Bitmap(picture);
         BackgroundImageLayout = ImageLayout.Stretch;
         Color cream = Color.FromArgb(248, 225, 182);
         var minimize = ButtonAt("−", 872, 8, 31, 29); minimize.Click += delegate { WindowState = FormWindowState.Minimized; };
